@@ -125,7 +125,7 @@ namespace Seltalia.PathCollisionFinder
 		}
 
 		[ThreadStatic] // Do NOT modify this field directly. Use Init().
-		private OperationMode m_Mode;
+		private static OperationMode m_Mode;
 
 		private System.Threading.Mutex m_LockPathCreation = new System.Threading.Mutex(false);
 		private System.Threading.ReaderWriterLockSlim m_LockNative = new System.Threading.ReaderWriterLockSlim(System.Threading.LockRecursionPolicy.NoRecursion);
@@ -175,6 +175,8 @@ namespace Seltalia.PathCollisionFinder
 				m_Results = new Dictionary<uint, Result>();
 
 				m_autoEvent = new AutoResetEvent(false);
+				m_WorkerThread = new Thread(Work) { IsBackground = true };
+				m_WorkerThread.Start();
 			}
 		}
 
@@ -595,7 +597,7 @@ namespace Seltalia.PathCollisionFinder
 
 			try
 			{
-				return PacofiWrapper.IsPositionWalkable(m_Instance, iLayer, vec.X, vec.Y, true) != 0;
+				return PacofiWrapper.IsPositionWalkable(m_Instance, iLayer, vec.X, vec.Y, mayWalkInObjects) != 0;
 			}
 			finally
 			{

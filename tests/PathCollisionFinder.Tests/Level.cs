@@ -43,11 +43,13 @@ namespace Seltalia.PathCollisionFinder.Tests
 		/// <summary>
 		/// Sectors (-1, -1) to (1, 0) of 10 units, so world x runs from -10 to 20 and z from -10 to 10.
 		/// Flat floor but in sector (0, 0), which is left empty, and (1, 0), which slopes from height 0 to 2 along x.
+		/// afterInit runs between Init and the first AddLayer.
 		/// </summary>
-		public static PathFinder Build(int instanceId)
+		public static PathFinder Build(int instanceId, Action<PathFinder> afterInit = null)
 		{
 			PathFinder finder = new PathFinder(instanceId);
 			finder.Init(PathFinder.OperationMode.Full);
+			afterInit?.Invoke(finder);
 			finder.AddLayer(Tuple.Create(-1, -1), Tuple.Create(1, 0), 10.0f, 0);
 			string flat = Tile("flat", -5, 5, 0, 0);
 			finder.SetMesh(0, -1, -1, 0, flat);
