@@ -167,10 +167,9 @@ namespace Seltalia.PathCollisionFinder
 					return; // If the DLL reports an error, do not proceed with the actual initialization
 			}
 
-			m_Layers = new List<LayerInfo>();
-
 			if (mode == OperationMode.Full)
 			{
+				m_Layers = new List<LayerInfo>();
 				m_ActionQueue = new LinkedList<Action>();
 				m_Results = new Dictionary<uint, Result>();
 

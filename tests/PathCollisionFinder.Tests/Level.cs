@@ -10,6 +10,12 @@ namespace Seltalia.PathCollisionFinder.Tests
 	/// </summary>
 	internal static class Level
 	{
+		/// <summary>
+		/// Two points on the floor of the level that Build makes, on either side of sector (0, -1).
+		/// </summary>
+		public static readonly WayPoint Start = new WayPoint(-5, -5);
+		public static readonly WayPoint Target = new WayPoint(15, -5);
+
 		private static readonly string s_Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pacofi-tests")).FullName;
 
 		/// <summary>
@@ -43,13 +49,11 @@ namespace Seltalia.PathCollisionFinder.Tests
 		/// <summary>
 		/// Sectors (-1, -1) to (1, 0) of 10 units, so world x runs from -10 to 20 and z from -10 to 10.
 		/// Flat floor but in sector (0, 0), which is left empty, and (1, 0), which slopes from height 0 to 2 along x.
-		/// afterInit runs between Init and the first AddLayer.
 		/// </summary>
-		public static PathFinder Build(int instanceId, Action<PathFinder> afterInit = null)
+		public static PathFinder Build(int instanceId)
 		{
 			PathFinder finder = new PathFinder(instanceId);
 			finder.Init(PathFinder.OperationMode.Full);
-			afterInit?.Invoke(finder);
 			finder.AddLayer(Tuple.Create(-1, -1), Tuple.Create(1, 0), 10.0f, 0);
 			string flat = Tile("flat", -5, 5, 0, 0);
 			finder.SetMesh(0, -1, -1, 0, flat);

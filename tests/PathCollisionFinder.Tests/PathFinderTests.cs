@@ -8,9 +8,6 @@ namespace Seltalia.PathCollisionFinder.Tests
 {
 	public class PathFinderTests
 	{
-		private static readonly WayPoint s_Start = new WayPoint(-5, -5);
-		private static readonly WayPoint s_Target = new WayPoint(15, -5);
-
 		[Fact]
 		public void InitRegistersMeshesOnceAndExitReleasesThem()
 		{
@@ -124,19 +121,19 @@ namespace Seltalia.PathCollisionFinder.Tests
 			PathFinder finder = Level.Build(7);
 			finder.AddPathObject(0, 1, new WayPoint(5, -5), 0, 1, 4, false); // x 4..6, z -9..-1
 
-			List<WayPoint> path = finder.GetPathSynchronous(0, s_Start, s_Target, false);
+			List<WayPoint> path = finder.GetPathSynchronous(0, Level.Start, Level.Target, false);
 			Assert.NotNull(path);
 			Assert.True(path.Count > 2);
-			Assert.Equal(s_Start.ToString(), path.First().ToString());
-			Assert.Equal(s_Target.ToString(), path.Last().ToString());
+			Assert.Equal(Level.Start.ToString(), path.First().ToString());
+			Assert.Equal(Level.Target.ToString(), path.Last().ToString());
 			for (int i = 0; i + 1 < path.Count; i++)
 				Assert.True(finder.IsLineWalkable(0, path[i], path[i + 1], false), "leg " + path[i] + " " + path[i + 1]);
-			Assert.NotNull(finder.GetPathSynchronous(0, s_Start.ToVector3(), s_Target.ToVector3(), false));
-			Assert.True(finder.DoesPathExist(0, s_Start.ToVector3(), s_Target.ToVector3(), false));
+			Assert.NotNull(finder.GetPathSynchronous(0, Level.Start.ToVector3(), Level.Target.ToVector3(), false));
+			Assert.True(finder.DoesPathExist(0, Level.Start.ToVector3(), Level.Target.ToVector3(), false));
 
 			finder.AddPathObject(0, 2, new WayPoint(5, 0), 0, 1, 11, false); // x 4..6 across the level
-			Assert.Null(finder.GetPathSynchronous(0, s_Start, s_Target, false));
-			Assert.False(finder.DoesPathExist(0, s_Start.ToVector3(), s_Target.ToVector3(), false));
+			Assert.Null(finder.GetPathSynchronous(0, Level.Start, Level.Target, false));
+			Assert.False(finder.DoesPathExist(0, Level.Start.ToVector3(), Level.Target.ToVector3(), false));
 			finder.Exit();
 		}
 
@@ -144,13 +141,13 @@ namespace Seltalia.PathCollisionFinder.Tests
 		public void PathEndsInAnObjectOnlyWhenAllowed()
 		{
 			PathFinder finder = Level.Build(8);
-			finder.AddPathObject(0, 1, s_Target, 0, 1, 1, false);
+			finder.AddPathObject(0, 1, Level.Target, 0, 1, 1, false);
 
-			Assert.Null(finder.GetPathSynchronous(0, s_Start, s_Target, false));
-			Assert.False(finder.DoesPathExist(0, s_Start.ToVector3(), s_Target.ToVector3(), false));
-			List<WayPoint> path = finder.GetPathSynchronous(0, s_Start, s_Target, true);
-			Assert.Equal(s_Target.ToString(), path.Last().ToString());
-			Assert.True(finder.DoesPathExist(0, s_Start.ToVector3(), s_Target.ToVector3(), true));
+			Assert.Null(finder.GetPathSynchronous(0, Level.Start, Level.Target, false));
+			Assert.False(finder.DoesPathExist(0, Level.Start.ToVector3(), Level.Target.ToVector3(), false));
+			List<WayPoint> path = finder.GetPathSynchronous(0, Level.Start, Level.Target, true);
+			Assert.Equal(Level.Target.ToString(), path.Last().ToString());
+			Assert.True(finder.DoesPathExist(0, Level.Start.ToVector3(), Level.Target.ToVector3(), true));
 			finder.Exit();
 		}
 
@@ -181,9 +178,9 @@ namespace Seltalia.PathCollisionFinder.Tests
 			Assert.Contains(".", map);
 			Assert.DoesNotContain("*", map);
 
-			string path = Level.CaptureStdout(() => finder.ShowInPacofi(0, s_Start.ToVector3(), s_Target.ToVector3()));
+			string path = Level.CaptureStdout(() => finder.ShowInPacofi(0, Level.Start.ToVector3(), Level.Target.ToVector3()));
 			Assert.True(path.Count(ch => ch == '*') > 10);
-			string position = Level.CaptureStdout(() => finder.ShowInPacofi(0, s_Start.ToVector3(), Vector3.ZERO));
+			string position = Level.CaptureStdout(() => finder.ShowInPacofi(0, Level.Start.ToVector3(), Vector3.ZERO));
 			Assert.Equal(1, position.Count(ch => ch == '*'));
 
 			Assert.Contains("closed", Level.CaptureStdout(() => finder.ShowDbgWin(false, 0, 0, 0)));

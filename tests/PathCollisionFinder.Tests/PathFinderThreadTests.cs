@@ -8,19 +8,16 @@ namespace Seltalia.PathCollisionFinder.Tests
 {
 	public class PathFinderThreadTests
 	{
-		private static readonly WayPoint s_Start = new WayPoint(-5, -5);
-		private static readonly WayPoint s_Target = new WayPoint(15, -5);
-
 		[Fact]
 		public void WorkerComputesQueuedRequests()
 		{
 			PathFinder finder = Level.Build(20);
-			string expected = string.Join(" ", finder.GetPathSynchronous(0, s_Start, s_Target, false));
+			string expected = string.Join(" ", finder.GetPathSynchronous(0, Level.Start, Level.Target, false));
 
 			List<uint> ids = new List<uint>();
 			for (int i = 0; i < 10; i++)
-				ids.Add(finder.QueuePathRequest(0, s_Start, s_Target, false));
-			uint deleted = finder.QueuePathRequest(0, s_Start, s_Target, false);
+				ids.Add(finder.QueuePathRequest(0, Level.Start, Level.Target, false));
+			uint deleted = finder.QueuePathRequest(0, Level.Start, Level.Target, false);
 			finder.DeleteTask(deleted); // still queued behind the others
 
 			Stopwatch clock = Stopwatch.StartNew();
@@ -42,44 +39,39 @@ namespace Seltalia.PathCollisionFinder.Tests
 		[Fact]
 		public void SharedReadOnlyThreadQueriesButChangesNothing()
 		{
-			ManualResetEventSlim readerReady = new ManualResetEventSlim();
-			ManualResetEventSlim levelBuilt = new ManualResetEventSlim();
-			PathFinder shared = null;
+			PathFinder finder = Level.Build(21);
 			bool walkable = false;
 			List<WayPoint> path = null;
 			Exception error = null;
 
+			// A second thread joins the built level, as a game's other threads do.
 			Thread reader = new Thread(() =>
 			{
 				try
 				{
-					shared.Init(PathFinder.OperationMode.SharedReadOnly);
-					readerReady.Set();
-					levelBuilt.Wait();
-					walkable = shared.IsPositionWalkable(0, s_Start);
-					path = shared.GetPathSynchronous(0, s_Start, s_Target, false);
-					shared.AddPathObject(0, 1, s_Start, 0, 1, 1, false);
-					shared.Exit();
+					finder.Init(PathFinder.OperationMode.SharedReadOnly);
+					walkable = finder.IsPositionWalkable(0, Level.Start);
+					path = finder.GetPathSynchronous(0, Level.Start, Level.Target, false);
+					finder.AddPathObject(0, 1, Level.Start, 0, 1, 1, false);
+					finder.Exit();
 				}
 				catch (Exception e)
 				{
 					error = e;
 				}
 			});
-			PathFinder finder = Level.Build(21, f =>
-			{
-				shared = f;
-				reader.Start();
-				readerReady.Wait();
-			});
-			levelBuilt.Set();
+			reader.Start();
 			reader.Join();
 
 			Assert.Null(error);
 			Assert.True(walkable);
 			Assert.NotNull(path);
-			Assert.True(finder.IsPositionWalkable(0, s_Start, false));
-			Assert.NotNull(finder.GetPathSynchronous(0, s_Start, s_Target, false));
+			Assert.True(finder.IsPositionWalkable(0, Level.Start, false));
+			Assert.NotNull(finder.GetPathSynchronous(0, Level.Start, Level.Target, false));
+
+			// The first thread still changes the level.
+			finder.AddPathObject(0, 2, Level.Start, 0, 1, 1, false);
+			Assert.False(finder.IsPositionWalkable(0, Level.Start, false));
 			finder.Exit();
 		}
 
@@ -87,10 +79,10 @@ namespace Seltalia.PathCollisionFinder.Tests
 		public void WalkInObjectBlocksOnlyThoseWhoMayNotWalkInObjects()
 		{
 			PathFinder finder = Level.Build(22);
-			finder.AddPathObject(0, 1, s_Start, 0, 1, 1, true);
+			finder.AddPathObject(0, 1, Level.Start, 0, 1, 1, true);
 
-			Assert.False(finder.IsPositionWalkable(0, s_Start, false));
-			Assert.True(finder.IsPositionWalkable(0, s_Start, true));
+			Assert.False(finder.IsPositionWalkable(0, Level.Start, false));
+			Assert.True(finder.IsPositionWalkable(0, Level.Start, true));
 			finder.Exit();
 		}
 	}
