@@ -875,6 +875,7 @@ namespace Seltalia.PathCollisionFinder
 			ToLayerPosition((int)dungeonLevel, ref from);
 			ToLayerPosition((int)dungeonLevel, ref to);
 
+			m_LockPathCreation.WaitOne();
 			m_LockNative.EnterReadLock();
 
 			try
@@ -889,6 +890,7 @@ namespace Seltalia.PathCollisionFinder
 			finally
 			{
 				m_LockNative.ExitReadLock();
+				m_LockPathCreation.ReleaseMutex();
 			}
 		}
 		#endregion

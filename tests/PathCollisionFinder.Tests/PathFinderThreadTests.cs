@@ -76,6 +76,24 @@ namespace Seltalia.PathCollisionFinder.Tests
 		}
 
 		[Fact]
+		public void DebugPathWaitsForOtherPathSearches()
+		{
+			PathFinder finder = Level.Build(23);
+			string expected = string.Join(" ", finder.GetPathSynchronous(0, Level.Start, Level.Target, false));
+
+			Thread debugView = new Thread(() =>
+			{
+				for (int i = 0; i < 3000; i++)
+					finder.ShowInPacofi(0, Level.Target.ToVector3(), Level.Start.ToVector3());
+			});
+			debugView.Start();
+			for (int i = 0; i < 3000; i++)
+				Assert.Equal(expected, string.Join(" ", finder.GetPathSynchronous(0, Level.Start, Level.Target, false)));
+			debugView.Join();
+			finder.Exit();
+		}
+
+		[Fact]
 		public void WalkInObjectBlocksOnlyThoseWhoMayNotWalkInObjects()
 		{
 			PathFinder finder = Level.Build(22);
