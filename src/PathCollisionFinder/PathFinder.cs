@@ -880,12 +880,12 @@ namespace Seltalia.PathCollisionFinder
 
 			try
 			{
-				IntPtr unused_anyways1 = new IntPtr();
-				int unusedAnyways2 = 0;
+				IntPtr pVertices = new IntPtr();
+				int iWaypointCount = 0;
 				if (toVector == Mogre.Vector3.ZERO)
-					PacofiWrapper.SearchPath_Call(m_Instance, (int)dungeonLevel, from.X, from.Y, from.X, from.Y, 1, 1, ref unused_anyways1, ref unusedAnyways2);
+					PacofiWrapper.SearchPath_Call(m_Instance, (int)dungeonLevel, from.X, from.Y, from.X, from.Y, 1, 1, ref pVertices, ref iWaypointCount);
 				else
-					PacofiWrapper.SearchPath_Call(m_Instance, (int)dungeonLevel, from.X, from.Y, to.X, to.Y, 1, 1, ref unused_anyways1, ref unusedAnyways2);
+					PacofiWrapper.SearchPath_Call(m_Instance, (int)dungeonLevel, from.X, from.Y, to.X, to.Y, 1, 1, ref pVertices, ref iWaypointCount);
 			}
 			finally
 			{
