@@ -90,8 +90,7 @@ namespace Seltalia.PathCollisionFinder
             Int32 count = 0;
             GetLogString_Call(instance, ref pString, ref count);
             char* pChars = (char*) (pString.ToPointer());
-            String ret = new String(pChars, 0, count);
-            return ret;
+            return new String(pChars, 0, count);
         }
 
         [DllImport("pacofi32.dll", EntryPoint = "Pacofi_DoesPathExist", CallingConvention = CallingConvention.StdCall)]
